@@ -1,0 +1,9 @@
+using System.Drawing;
+
+namespace Solrovik
+{
+    interface ISceneBackground
+    {
+        void PaintBackdrop(Graphics graphics, Rectangle source);
+    }
+}
