@@ -4,6 +4,7 @@
  * a shared dictionary keyed by folder, which IsStarting reads under the Gate lock after pruning
  * finished entries. AssertStopped refuses updates while IsRunning reports the given root in use.
  */
+using System.ComponentModel;
 using System.Diagnostics;
 
 namespace Solrovik.Patching;
@@ -80,6 +81,57 @@ public static partial class GameRuntime
 					root,
 					StringComparison.OrdinalIgnoreCase));
 		}
+	}
+	/// <summary>
+	/// True while a launch from the folder is starting, or a process named in ProcessNames runs
+	/// from inside it.
+	/// </summary>
+	public static bool IsRunning(string managedRoot)
+	{
+		if (IsStarting(managedRoot))
+			return true;
+		// The trailing separator makes the prefix test match only paths inside the managed folder.
+		var root = Safety.FullRoot(managedRoot) + Path.DirectorySeparatorChar;
+		foreach (var name in ProcessNames)
+		{
+			foreach (var process in Process.GetProcessesByName(name))
+			{
+				using (process)
+				{
+					string? location;
+					// Reading another process's main module can fail on access or exit; a process
+					// that has exited is skipped, otherwise it counts as running rather than guessed.
+					try { location = process.MainModule?.FileName; }
+					catch (Exception exception) when (exception is Win32Exception or InvalidOperationException) { if (process.HasExited) continue; throw new IOException("Close the game before updating; its running path could not be verified."); }
+					if (location != null && Path.GetFullPath(location).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+						return true;
+				}
+			}
+		}
+		return false;
+	}
+	/// <summary>
+	/// Starts the verified launcher script and keeps it listed as starting under its folder; the
+	/// returned handle, once disposed, lets the entry be pruned after the process exits.
+	/// </summary>
+	public static async Task<IDisposable> LaunchAsync(InstalledRelease release, string userDirectory, CancellationToken token)
+	{
+		var info = CreateLaunchInfo(release, userDirectory);
+		var process = await Task.Run(() => Process.Start(info), token) ?? throw new IOException("Solrovik could not be started.");
+		process.StandardInput.Close();
+		_ = DrainAsync(process.StandardOutput);
+		_ = DrainAsync(process.StandardError);
+		var pending = new PendingLaunch(process);
+		lock (Gate)
+		{
+			PruneCompletedLaunches();
+			Starting[Safety.FullRoot(release.DirectoryPath)] = pending;
+		}
+		return new Retainer(pending);
+	}
+	private sealed class Retainer(PendingLaunch pending) : IDisposable
+	{
+		public void Dispose() { lock (Gate) pending.Retained = true; }
 	}
 	public static void AssertStopped(string managedRoot)
 	{

@@ -154,7 +154,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged, IDisposable {
     /// constructor failure leaves the previous engine in place.
     /// </summary>
     private void ConfigureEngine(string path) {
-        if (configuration is null) throw new InvalidOperationException("The launcher configuration is not available.");
+        if (this.configuration is null) throw new InvalidOperationException("The launcher configuration is not available.");
         // The path is first checked by the engine's own destination rule, relative to the parent
         // of the game's user directory.
         path = UpdateEngine.ValidateInstallDestination(path, Path.GetDirectoryName(GameRuntime.UserDirectory));

@@ -29,7 +29,7 @@ internal static class PreviewRenderer
         foreach (var size in sizes)
         foreach (var state in states)
         {
-            using var model = new LauncherViewModel(simulate: true);
+            using var model = new LauncherViewModel(preview: true);
             model.SetPreview(state);
             var window = new MainWindow { DataContext = model };
             // The icon must have decoded into a bitmap frame with nonzero pixel width, or the run
