@@ -72,4 +72,35 @@ namespace Solrovik {
   return result;
  }
  }
+ public static class Program {
+ /// <summary>No arguments: the launcher. --preview STATE: the interactive preview. --render-previews DIR: each state drawn offscreen to DIR/STATE.png.</summary>
+ [STAThread]
+ public static int Main(string[] args) {
+  System.Windows.Forms.Application.EnableVisualStyles();
+  System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+  if(args.Length==2&&args[0]=="--render-previews")return RenderPreviews(args[1]);
+  using(var form=new UpdaterForm(args.Length==2&&args[0]=="--preview",args.Length==2?args[1]:null))System.Windows.Forms.Application.Run(form);
+  return 0;
+ }
+ static int RenderPreviews(string directory) {
+  string output=System.IO.Path.GetFullPath(directory);
+  if(System.IO.Directory.Exists(output)||System.IO.File.Exists(output)){Console.Error.WriteLine("Preview output must be a new directory.");return 1;}
+  System.IO.Directory.CreateDirectory(output);
+  foreach(var state in new[]{"ready","idle","download","settings"}){
+   using(var form=new UpdaterForm(true,state=="settings"?"ready":state)){
+    form.PrepareOffscreen(true);form.Show();System.Windows.Forms.Application.DoEvents();
+    form.SetAnimationPhase(1.2f);
+    if(state=="settings")form.ShowSettingsImmediate();
+    System.Windows.Forms.Application.DoEvents();
+    using(var image=new System.Drawing.Bitmap(form.ClientSize.Width,form.ClientSize.Height)){Draw(form,image,new System.Drawing.Rectangle(System.Drawing.Point.Empty,form.ClientSize));image.Save(System.IO.Path.Combine(output,state+".png"),System.Drawing.Imaging.ImageFormat.Png);}
+    form.Close();
+   }}
+  return 0;
+ }
+ // Draws a control, then its visible children back to front, since a control's own DrawToBitmap may leave them out.
+ static void Draw(System.Windows.Forms.Control control,System.Drawing.Bitmap image,System.Drawing.Rectangle bounds) {
+  control.DrawToBitmap(image,bounds);
+  for(int i=control.Controls.Count-1;i>=0;i--){var child=control.Controls[i];if(child.Visible)Draw(child,image,new System.Drawing.Rectangle(bounds.X+child.Left,bounds.Y+child.Top,child.Width,child.Height));}
+ }
+ }
 }

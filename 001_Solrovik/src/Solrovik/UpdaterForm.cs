@@ -291,7 +291,7 @@ namespace Solrovik
                 BeginPhase(full ? "Verificação completa" : "Buscando atualizações",
                     full ? "Conferindo o conteúdo de todos os arquivos…" : "Conferindo alterações desde a última instalação…",
                     "Conferindo cliente", 0);
-                Dictionary<string, IndexEntry> index = Hot.LoadIndex(root);
+                Dictionary<string, IndexEntry> index = VerifiedFiles.Load(root);
                 lastCheckStats = new CheckStats();
                 List<Entry> changed = await Task.Run(() => VerifiedFiles.FindChanges(root, m.Files, index, full, token, (i, totalFiles) => Report(
                         full ? "Verificação completa" : "Buscando atualizações",
@@ -333,8 +333,8 @@ namespace Solrovik
                         ProgressValue(n, changed.Count, 800, 990))));
                 }
                 token.ThrowIfCancellationRequested();
-                foreach (Entry file in changed) Hot.Remember(root, file, index);
-                Hot.SaveIndex(root, index);
+                foreach (Entry file in changed) VerifiedFiles.Remember(root, file, index);
+                VerifiedFiles.Save(root, index);
                 Core.AtomicText(Core.SafePath(root, ".solrovik/version.json"), Core.Json().Serialize(new
                 {
                     m.Version,
