@@ -52,15 +52,20 @@ namespace SolrovikSwap
             }
         }
 
+        /// <summary>Polls, since a process that is not this one's child can't be waited on everywhere.</summary>
         static void WaitForExit(int id, long startTicks)
         {
-            Process process;
-            try { process = Process.GetProcessById(id); } catch (ArgumentException) { return; }
-            using (process)
+            for (int waited = 0; ; waited += 250)
             {
-                try { if (Math.Abs(process.StartTime.ToUniversalTime().Ticks - startTicks) > TimeSpan.TicksPerSecond) return; }
+                try
+                {
+                    using (Process process = Process.GetProcessById(id))
+                        if (process.HasExited || Math.Abs(process.StartTime.ToUniversalTime().Ticks - startTicks) > TimeSpan.TicksPerSecond) return;
+                }
+                catch (ArgumentException) { return; }
                 catch (InvalidOperationException) { return; }
-                if (!process.WaitForExit(120000)) throw new TimeoutException("The old launcher did not close.");
+                if (waited > 120000) throw new TimeoutException("The old launcher did not close.");
+                System.Threading.Thread.Sleep(250);
             }
         }
 
