@@ -114,11 +114,10 @@ namespace Solrovik.Tests
         {
             using (GameFolder game = new GameFolder())
             {
-                string main = Path.Combine(game.Root, "main");
-                File.Copy("/bin/sleep", main);
-                Process.Start("chmod", "+x \"" + main + "\"").WaitForExit();
+                string main = Path.Combine(game.Root, "main.exe");
+                File.Copy(Path.Combine(GameFolder.Bin, "main.exe"), main);
                 Core.EnsureClosed(game.Root);
-                using (Process running = Process.Start(main, "30"))
+                using (Process running = GameFolder.Mono("\"" + main + "\"", game.Root))
                 {
                     try
                     {

@@ -286,19 +286,24 @@ namespace Solrovik
         }
 
         /// <summary>
-        /// The running main.exe processes of this folder. A host runtime (main.exe run by Mono) does
-        /// not show the folder, so such a process named main counts as well.
+        /// The running main.exe processes of this folder. A host runtime (main.exe run by Mono)
+        /// shows itself as its main module, so its command line is read for the file it runs.
         /// </summary>
         public static List<Process> GameProcesses(string root)
         {
             string game = Path.Combine(Root(root), "main.exe");
             List<Process> found = new List<Process>();
-            foreach (Process process in Process.GetProcessesByName("main"))
+            foreach (Process process in Process.GetProcesses())
             {
-                string module = null;
-                try { module = process.MainModule.FileName; } catch (Exception) { }
-                if (module == null || !module.EndsWith("main.exe", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(Path.GetFullPath(module), game, StringComparison.OrdinalIgnoreCase)) found.Add(process);
+                bool runs = false;
+                try
+                {
+                    if (process.ProcessName == "main") runs = string.Equals(Path.GetFullPath(process.MainModule.FileName), game, StringComparison.OrdinalIgnoreCase);
+                    else if (process.ProcessName.StartsWith("mono") && File.Exists("/proc/" + process.Id + "/cmdline"))
+                        runs = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0').Contains(game);
+                }
+                catch (Exception) { }
+                if (runs) found.Add(process);
                 else process.Dispose();
             }
             return found;
