@@ -25,7 +25,6 @@ namespace Solrovik.Tests
         public string Root { get { return Path.Combine(Top, "game"); } }
         public string Updates { get { return Path.Combine(Top, "updates"); } }
         public readonly Uri Feed;
-        public Func<byte[], byte[]> Tamper = bytes => bytes;
         readonly HttpListener listener = new HttpListener();
 
         public GameFolder()
@@ -55,7 +54,7 @@ namespace Solrovik.Tests
                 HttpListenerContext context;
                 try { context = listener.GetContext(); } catch (Exception) { return; }
                 string name = Uri.UnescapeDataString(context.Request.Url.AbsolutePath.TrimStart('/'));
-                byte[] body = name == "feed.json" ? Tamper(SignedFeed()) : File.Exists(Path.Combine(Updates, name)) ? File.ReadAllBytes(Path.Combine(Updates, name)) : null;
+                byte[] body = name == "feed.json" ? SignedFeed() : File.Exists(Path.Combine(Updates, name)) ? File.ReadAllBytes(Path.Combine(Updates, name)) : null;
                 try
                 {
                     if (body == null) context.Response.StatusCode = 404;
