@@ -158,7 +158,6 @@ public sealed class UpdateEngine : IDisposable
 			}
 			finally { File.Delete(temporary); }
 		}
-		progress?.Report(new PatchProgress("Finishing", null, files.Count, files.Count, downloaded, totalBytes));
 		if (work != target) Directory.Move(work, target);
 		Safety.ReplaceAtomically(Safety.Child(root, InstalledFile), check.SignedEnvelope);
 		if (installed is not null && !installed.Value.Release.DirectoryPath.Equals(target, StringComparison.OrdinalIgnoreCase))
