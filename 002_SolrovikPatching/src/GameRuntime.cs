@@ -100,7 +100,8 @@ public static partial class GameRuntime
 				{
 					string? location;
 					// Reading another process's main module can fail on access or exit; a process
-					// that has exited is skipped, otherwise it counts as running rather than guessed.
+					// that has exited is skipped, otherwise the update is refused rather than
+					// guessed.
 					try { location = process.MainModule?.FileName; }
 					catch (Exception exception) when (exception is Win32Exception or InvalidOperationException) { if (process.HasExited) continue; throw new IOException("Close the game before updating; its running path could not be verified."); }
 					if (location != null && Path.GetFullPath(location).StartsWith(root, StringComparison.OrdinalIgnoreCase))

@@ -50,7 +50,7 @@ public sealed class UpdateEngine : IDisposable
 				throw new InvalidDataException("Keep the game folder apart from the player settings folder.");
 		}
 		if (File.Exists(full)) throw new InvalidDataException("Choose a folder, not a file.");
-		if (Directory.Exists(full) && !File.Exists(Path.Combine(full, InstalledFile)) && Directory.EnumerateFileSystemEntries(full).Any())
+		if (Directory.Exists(full) && !File.Exists(Path.Combine(full, InstalledFile)) && !Directory.Exists(Path.Combine(full, "releases")) && Directory.EnumerateFileSystemEntries(full).Any())
 			throw new InvalidDataException("Choose a new empty game folder or an existing launcher installation.");
 		return full;
 	}

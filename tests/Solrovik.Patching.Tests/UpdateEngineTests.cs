@@ -72,8 +72,10 @@ public sealed class UpdateEngineTests
 		var progress = new SyncProgress(p => { if (p.CompletedFiles == 2) cancel.Cancel(); });
 		await Assert.ThrowsAnyAsync<OperationCanceledException>(() => engine.ApplyAsync(check, null, progress, cancel.Token));
 		Assert.Null(engine.GetInstalledRelease());
+		UpdateEngine.ValidateInstallDestination(space.At("game"), null);
 		space.BlobRequests();
-		await engine.ApplyAsync(check, null, null, default);
+		using var resumed = space.Engine();
+		await resumed.ApplyAsync(check, null, null, default);
 		Assert.Equal(check.Manifest.Files.Count - 2, space.BlobRequests());
 	}
 

@@ -310,7 +310,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged, IDisposable {
     private void ChooseInstall() {
         var dialog = new OpenFolderDialog { Title = "Choose a new empty game folder or an existing launcher installation", Multiselect = false };
         if (dialog.ShowDialog() != true) return;
-        try { ConfigureEngine(dialog.FolderName); SaveSettings(); failed = false; InstalledVersion = "Not checked"; AvailableVersion = "Not checked"; StorageDetail = "Check for updates to calculate required space."; SetStatus("LOCATION SELECTED", "Check your installation", "Check for updates to use this game folder."); Notify(); }
+        try { ConfigureEngine(dialog.FolderName); monitor.Start(); SaveSettings(); failed = false; InstalledVersion = "Not checked"; AvailableVersion = "Not checked"; StorageDetail = "Check for updates to calculate required space."; SetStatus("LOCATION SELECTED", "Check your installation", "Check for updates to use this game folder."); Notify(); }
         catch (Exception ex) { ShowError(ex); }
     }
     /// <summary>

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 
 namespace Solrovik
 {
-    /// <summary>The launcher's colours, embedded images and the shapes and glyphs it draws.</summary>
     internal static class Art
     {
         public static readonly Color Text = Color.FromArgb(232, 242, 250);
@@ -24,7 +23,6 @@ namespace Solrovik
             }
         }
 
-        /// <summary>A rectangle with its corners cut at 45 degrees by cut.</summary>
         public static GraphicsPath Shape(RectangleF r, float cut)
         {
             cut = Math.Min(cut, Math.Min(r.Width, r.Height) / 2);
@@ -36,7 +34,6 @@ namespace Solrovik
             return path;
         }
 
-        /// <summary>An outlined panel edge: filled gives it a dark body, strong a brighter line.</summary>
         public static void Frame(Graphics g, RectangleF r, bool filled, bool strong)
         {
             using (GraphicsPath path = Shape(r, 9))
@@ -68,7 +65,6 @@ namespace Solrovik
             }
         }
 
-        /// <summary>Draws the named glyph as line art inside r.</summary>
         public static void Icon(Graphics g, string glyph, RectangleF r, Color color)
         {
             GraphicsState state = g.Save();
@@ -115,10 +111,6 @@ namespace Solrovik
         }
     }
 
-    /// <summary>
-    /// Keeps a control's own drawing in a layer that is redrawn only when its version changes, and
-    /// lays it each time over the fresh backdrop of a parent that draws the scene.
-    /// </summary>
     internal sealed class ControlSurface : IDisposable
     {
         Bitmap layer;
@@ -143,7 +135,6 @@ namespace Solrovik
         public void Dispose() { if (layer != null) layer.Dispose(); }
     }
 
-    /// <summary>A label drawn over its parent's scene; subclasses change how the text is painted.</summary>
     internal class SceneLabel : Label
     {
         readonly ControlSurface surface = new ControlSurface();
@@ -168,7 +159,6 @@ namespace Solrovik
         }
     }
 
-    /// <summary>Shown while main.exe is open: OK waits for the game to close, Cancel stops the update.</summary>
     internal sealed class GameOpenForm : Form
     {
         public GameOpenForm()

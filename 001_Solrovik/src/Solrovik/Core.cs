@@ -11,12 +11,6 @@ using System.Web.Script.Serialization;
 
 namespace Solrovik
 {
-    /// <summary>
-    /// Paths, the signed feed, downloads and the journaled install of the game folder. Everything
-    /// the launcher keeps lives under .solrovik: index.json, version.json, staging/ (verified
-    /// downloads by content hash) and transactions/ (one folder per install, with journal.json and
-    /// backup/ of the files it replaced).
-    /// </summary>
     public static class Core
     {
         public static string GameDirectory() { return Path.GetDirectoryName(Path.GetFullPath(typeof(Core).Assembly.Location)); }
@@ -45,7 +39,6 @@ namespace Solrovik
             ValidateRelativePath(e.Path);
         }
 
-        /// <summary>A checked relative path resolved under root; it can never leave root.</summary>
         public static string SafePath(string root, string relative)
         {
             ValidateRelativePath(relative);
@@ -142,7 +135,6 @@ namespace Solrovik
             }
         }
 
-        /// <summary>Trusts the manifest only after its payload's signature checks with the embedded public key.</summary>
         public static Manifest ReadFeed(byte[] bytes, string publicKeyXml)
         {
             Envelope envelope;
@@ -174,17 +166,11 @@ namespace Solrovik
             return manifest;
         }
 
-        /// <summary>One download per content hash: paths that share content share the file.</summary>
         public static List<Entry> DownloadPlan(List<Entry> changed)
         {
             return changed.GroupBy(e => e.Sha256).Select(g => g.First()).ToList();
         }
 
-        /// <summary>
-        /// Fetches e beside the feed into the staging folder, checked by size and hash; a file
-        /// already staged is kept. done gets the size once the file is verified, progress the bytes
-        /// received so far.
-        /// </summary>
         public static void Download(Uri feed, Entry e, string root, CancellationToken token, Action<long> done, Action<long> progress)
         {
             Directory.CreateDirectory(Staging(root));
@@ -210,11 +196,6 @@ namespace Solrovik
             if (done != null) done(e.Size);
         }
 
-        /// <summary>
-        /// Installs the staged files as one transaction: the journal lists every change before the
-        /// first file moves, replaced files go to backup/, and the journal turns complete at the end.
-        /// An install cut off before that is rolled back by Recover.
-        /// </summary>
         public static void Apply(string root, List<Entry> changed, Action<int, string> progress)
         {
             string folder = Path.Combine(Transactions(root), DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + Guid.NewGuid().ToString("N"));
@@ -243,7 +224,6 @@ namespace Solrovik
             AtomicText(journalPath, Json().Serialize(journal));
         }
 
-        /// <summary>Rolls back every transaction whose journal never turned complete.</summary>
         public static void Recover(string root)
         {
             string transactions = Transactions(root);
@@ -271,7 +251,6 @@ namespace Solrovik
             }
         }
 
-        /// <summary>Drops the staged downloads and the backups of finished transactions; their journals stay.</summary>
         public static void CleanupState(string root)
         {
             if (Directory.Exists(Staging(root))) Directory.Delete(Staging(root), true);
@@ -285,10 +264,6 @@ namespace Solrovik
             }
         }
 
-        /// <summary>
-        /// The running main.exe processes of this folder. A host runtime (main.exe run by Mono)
-        /// shows itself as its main module, so its command line is read for the file it runs.
-        /// </summary>
         public static List<Process> GameProcesses(string root)
         {
             string game = Path.Combine(Root(root), "main.exe");
@@ -316,7 +291,6 @@ namespace Solrovik
             if (running.Count > 0) throw new IOException("O jogo já está aberto. Feche o main.exe antes de continuar.");
         }
 
-        /// <summary>One launcher at a time per game folder.</summary>
         public static Mutex Lock(string root)
         {
             string name;
@@ -331,10 +305,6 @@ namespace Solrovik
         }
     }
 
-    /// <summary>
-    /// The routes to the update server: the normal one (the system proxy) and a bare direct
-    /// connection. The route that last answered is tried first.
-    /// </summary>
     public static class Net
     {
         public sealed class Route { public string Name; public bool Direct; }

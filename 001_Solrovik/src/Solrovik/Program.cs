@@ -73,7 +73,6 @@ namespace Solrovik {
  }
  }
  public static class Program {
- /// <summary>No arguments: the launcher. --preview STATE: the interactive preview. --render-previews DIR: each state drawn offscreen to DIR/STATE.png.</summary>
  [STAThread]
  public static int Main(string[] args) {
   System.Windows.Forms.Application.EnableVisualStyles();
@@ -97,7 +96,6 @@ namespace Solrovik {
    }}
   return 0;
  }
- // Draws a control, then its visible children back to front, since a control's own DrawToBitmap may leave them out.
  static void Draw(System.Windows.Forms.Control control,System.Drawing.Bitmap image,System.Drawing.Rectangle bounds) {
   control.DrawToBitmap(image,bounds);
   for(int i=control.Controls.Count-1;i>=0;i--){var child=control.Controls[i];if(child.Visible)Draw(child,image,new System.Drawing.Rectangle(bounds.X+child.Left,bounds.Y+child.Top,child.Width,child.Height));}

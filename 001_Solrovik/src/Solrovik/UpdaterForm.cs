@@ -990,7 +990,8 @@ namespace Solrovik
             {
                 reportTransfer = (received / 1048576.0).ToString("0.0") + " / " + (total / 1048576.0).ToString("0.0") + " MB";
                 reportSpeed = (speed / 1048576.0).ToString("0.0") + " MB/s";
-                reportEta = speed > 0 ? TimeSpan.FromSeconds(Math.Max(0, Math.Min(359999, (total - received) / speed))).ToString(@"hh\:mm\:ss") : "Calculando…";
+                double left = speed > 0 ? Math.Max(0, Math.Min(359999, (total - received) / speed)) : -1;
+                reportEta = left >= 0 ? ((int)left / 3600).ToString("00") + TimeSpan.FromSeconds(left).ToString(@"\:mm\:ss") : "Calculando…";
             }
         }
 

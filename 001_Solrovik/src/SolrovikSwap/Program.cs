@@ -12,12 +12,6 @@ namespace SolrovikSwap
     sealed class Manifest { public Entry Launcher; }
     sealed class Envelope { public string Payload; }
 
-    /// <summary>
-    /// Puts a staged launcher in place: SolrovikSwap ROOT PID START-TICKS FEED. Waits for the old
-    /// launcher (that process id and UTC start time) to exit, checks the launcher that the feed
-    /// names in .solrovik/staging by size and hash, replaces it keeping the old one until the new
-    /// one stands, and starts it.
-    /// </summary>
     static class Program
     {
         static int Main(string[] args)
@@ -52,7 +46,6 @@ namespace SolrovikSwap
             }
         }
 
-        /// <summary>Polls, since a process that is not this one's child can't be waited on everywhere.</summary>
         static void WaitForExit(int id, long startTicks)
         {
             for (int waited = 0; ; waited += 250)
