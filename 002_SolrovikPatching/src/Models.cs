@@ -155,165 +155,171 @@ public static class ReleasePublisher
             throw new InvalidDataException("Publisher scratch must stay separate from client input directories.");
         string work = Safety.Child(scratch, ".work/w-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(work);
-        Directory.CreateDirectory(Safety.Child(output, "blobs"));
-
-        List<ReleaseFile> entries = new();
-        foreach ((string absolute, string relative) in files)
+        try
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            // The limit is 16 GiB, that is 17179869184 bytes.
-            long length = new FileInfo(absolute).Length;
-            if (length > 16L * 1024 * 1024 * 1024)
-                throw new InvalidDataException("A client file exceeds the publication size limit.");
-            // The hash of the uncompressed source is both the manifest Sha256 and the lookup key
-            // into previousBlobs.
-            string hash = Safety.HashFile(absolute, default);
-            BlobInfo full;
-            // Reuse needs a matching content hash and length, and the stored blob must exist; that
-            // blob is named by the compressed data's hash, not the source hash.
-            if (previousBlobs.TryGetValue(hash, out ReleaseFile? reusable) &&
-                reusable.Length == length &&
-                File.Exists(Safety.Child(output, "blobs/" + reusable.Full.Sha256 + ".br")))
-            {
-                string reusablePath = Safety.Child(output, "blobs/" + reusable.Full.Sha256 + ".br");
-                // A damaged reusable blob aborts the run rather than being packed again.
-                if (!Safety.Matches(reusablePath, reusable.Full.Length, reusable.Full.Sha256, default))
-                    throw new InvalidDataException("An existing signed content blob is damaged. Publication stopped.");
-                full = reusable.Full;
-                progress?.Report(new PatchProgress("Reusing verified blob", relative, entries.Count, files.Count, 0, 0));
-            }
-            else
-            {
-                progress?.Report(new PatchProgress("Packing complete file", relative, entries.Count, files.Count, 0, 0));
-                full = await CreateBlobAsync(absolute, output, work, cancellationToken);
-            }
+            Directory.CreateDirectory(Safety.Child(output, "blobs"));
 
-            // Checked again after packing, because a source that changed during compression would
-            // leave a blob that does not match the recorded hash.
-            if (!Safety.Matches(absolute, length, hash, default))
-                throw new InvalidDataException("Source changed while publishing: " + relative);
-
-            DeltaInfo? delta = null;
-            // Patches are only tried when a previous client is given and the file is larger than
-            // 1024 bytes.
-            if (previous != null && length > 1024)
+            List<ReleaseFile> entries = new();
+            foreach ((string absolute, string relative) in files)
             {
-                string basis = Safety.Child(previous, relative);
-                if (File.Exists(basis))
+                cancellationToken.ThrowIfCancellationRequested();
+                // The limit is 16 GiB, that is 17179869184 bytes.
+                long length = new FileInfo(absolute).Length;
+                if (length > 16L * 1024 * 1024 * 1024)
+                    throw new InvalidDataException("A client file exceeds the publication size limit.");
+                // The hash of the uncompressed source is both the manifest Sha256 and the lookup key
+                // into previousBlobs.
+                string hash = Safety.HashFile(absolute, default);
+                BlobInfo full;
+                // Reuse needs a matching content hash and length, and the stored blob must exist; that
+                // blob is named by the compressed data's hash, not the source hash.
+                if (previousBlobs.TryGetValue(hash, out ReleaseFile? reusable) &&
+                    reusable.Length == length &&
+                    File.Exists(Safety.Child(output, "blobs/" + reusable.Full.Sha256 + ".br")))
                 {
-                    long basisLength = new FileInfo(basis).Length;
-                    string basisHash = Safety.HashFile(basis, default);
-                    // No patch is made when the basis is identical, empty, or larger than the size
-                    // OctoUtils supports.
-                    if (basisHash != hash && basisLength > 0 &&
-                        basisLength <= GameLauncherCore.OctoUtils.MaximumSupportedBasisBytes)
+                    string reusablePath = Safety.Child(output, "blobs/" + reusable.Full.Sha256 + ".br");
+                    // A damaged reusable blob aborts the run rather than being packed again.
+                    if (!Safety.Matches(reusablePath, reusable.Full.Length, reusable.Full.Sha256, default))
+                        throw new InvalidDataException("An existing signed content blob is damaged. Publication stopped.");
+                    full = reusable.Full;
+                    progress?.Report(new PatchProgress("Reusing verified blob", relative, entries.Count, files.Count, 0, 0));
+                }
+                else
+                {
+                    progress?.Report(new PatchProgress("Packing complete file", relative, entries.Count, files.Count, 0, 0));
+                    full = await CreateBlobAsync(absolute, output, work, cancellationToken);
+                }
+
+                // Checked again after packing, because a source that changed during compression would
+                // leave a blob that does not match the recorded hash.
+                if (!Safety.Matches(absolute, length, hash, default))
+                    throw new InvalidDataException("Source changed while publishing: " + relative);
+
+                DeltaInfo? delta = null;
+                // Patches are only tried when a previous client is given and the file is larger than
+                // 1024 bytes.
+                if (previous != null && length > 1024)
+                {
+                    string basis = Safety.Child(previous, relative);
+                    if (File.Exists(basis))
                     {
-                        progress?.Report(new PatchProgress("Creating binary patch", relative, entries.Count, files.Count, 0, 0));
-                        string deltaPath = Safety.Child(work, Guid.NewGuid().ToString("N") + ".delta");
-                        await Task.Run(() => GameLauncherCore.OctoUtils.CalculateDelta(
-                            basis, absolute, deltaPath, cancellationToken: cancellationToken), cancellationToken);
-                        UpdateEngine.ValidateDelta(deltaPath, basisLength, length);
-                        // Records the uncompressed delta size before the delta is compressed into
-                        // a blob.
-                        long expandedLength = new FileInfo(deltaPath).Length;
-                        progress?.Report(new PatchProgress("Verifying binary reconstruction", relative,
-                            entries.Count, files.Count, 0, 0));
-                        // Reserves room for a full reconstruction of the file, plus the 5 GiB
-                        // margin that RequireSpace always adds.
-                        RequireSpace(work, length);
-                        string reconstructed = Safety.Child(work, Guid.NewGuid().ToString("N") + ".verified");
-                        try
+                        long basisLength = new FileInfo(basis).Length;
+                        string basisHash = Safety.HashFile(basis, default);
+                        // No patch is made when the basis is identical, empty, or larger than the size
+                        // OctoUtils supports.
+                        if (basisHash != hash && basisLength > 0 &&
+                            basisLength <= GameLauncherCore.OctoUtils.MaximumSupportedBasisBytes)
                         {
-                            await Task.Run(() => GameLauncherCore.OctoUtils.ApplyDelta(
-                                basis, reconstructed, deltaPath, cancellationToken: cancellationToken),
-                                cancellationToken);
-                            // The patch is accepted only if applying it to the basis reproduces
-                            // the exact source length and hash.
-                            if (!Safety.Matches(reconstructed, length, hash, default))
-                                throw new InvalidDataException(
-                                    "Binary patch reconstruction differs from the complete client: " + relative);
-                        }
-                        finally
-                        {
-                            // Runs on both success and failure, so no reconstructed copy stays in
-                            // the work folder.
-                            if (File.Exists(reconstructed))
+                            progress?.Report(new PatchProgress("Creating binary patch", relative, entries.Count, files.Count, 0, 0));
+                            string deltaPath = Safety.Child(work, Guid.NewGuid().ToString("N") + ".delta");
+                            await Task.Run(() => GameLauncherCore.OctoUtils.CalculateDelta(
+                                basis, absolute, deltaPath, cancellationToken: cancellationToken), cancellationToken);
+                            UpdateEngine.ValidateDelta(deltaPath, basisLength, length);
+                            // Records the uncompressed delta size before the delta is compressed into
+                            // a blob.
+                            long expandedLength = new FileInfo(deltaPath).Length;
+                            progress?.Report(new PatchProgress("Verifying binary reconstruction", relative,
+                                entries.Count, files.Count, 0, 0));
+                            // Reserves room for a full reconstruction of the file, plus the 5 GiB
+                            // margin that RequireSpace always adds.
+                            RequireSpace(work, length);
+                            string reconstructed = Safety.Child(work, Guid.NewGuid().ToString("N") + ".verified");
+                            try
                             {
-                                Safety.AssertNoLinks(reconstructed);
-                                File.Delete(reconstructed);
+                                await Task.Run(() => GameLauncherCore.OctoUtils.ApplyDelta(
+                                    basis, reconstructed, deltaPath, cancellationToken: cancellationToken),
+                                    cancellationToken);
+                                // The patch is accepted only if applying it to the basis reproduces
+                                // the exact source length and hash.
+                                if (!Safety.Matches(reconstructed, length, hash, default))
+                                    throw new InvalidDataException(
+                                        "Binary patch reconstruction differs from the complete client: " + relative);
                             }
-                        }
-                        // The delta goes through the same content-addressed compression as
-                        // complete files.
-                        BlobInfo deltaBlob = await CreateBlobAsync(deltaPath, output, work, cancellationToken);
-                        Safety.AssertNoLinks(deltaPath);
-                        File.Delete(deltaPath);
-                        // The basis is re-verified after every read of it, so a patch is never
-                        // recorded against a basis that changed in the meantime.
-                        if (!Safety.Matches(basis, basisLength, basisHash, default))
-                            throw new InvalidDataException("Previous client changed while publishing.");
-                        // A patch is kept only if its compressed blob is under 95% of the full
-                        // blob. For example, with a 1000000-byte full blob the limit is 950000: a
-                        // 940000-byte delta is kept, and a 960000-byte delta is dropped.
-                        if (deltaBlob.Length < full.Length * 0.95)
-                            delta = new DeltaInfo
+                            finally
                             {
-                                BaseSha256 = basisHash,
-                                BaseLength = basisLength,
-                                ExpandedLength = expandedLength,
-                                Blob = deltaBlob
-                            };
+                                // Runs on both success and failure, so no reconstructed copy stays in
+                                // the work folder.
+                                if (File.Exists(reconstructed))
+                                {
+                                    Safety.AssertNoLinks(reconstructed);
+                                    File.Delete(reconstructed);
+                                }
+                            }
+                            // The delta goes through the same content-addressed compression as
+                            // complete files.
+                            BlobInfo deltaBlob = await CreateBlobAsync(deltaPath, output, work, cancellationToken);
+                            Safety.AssertNoLinks(deltaPath);
+                            File.Delete(deltaPath);
+                            // The basis is re-verified after every read of it, so a patch is never
+                            // recorded against a basis that changed in the meantime.
+                            if (!Safety.Matches(basis, basisLength, basisHash, default))
+                                throw new InvalidDataException("Previous client changed while publishing.");
+                            // A patch is kept only if its compressed blob is under 95% of the full
+                            // blob. For example, with a 1000000-byte full blob the limit is 950000: a
+                            // 940000-byte delta is kept, and a 960000-byte delta is dropped.
+                            if (deltaBlob.Length < full.Length * 0.95)
+                                delta = new DeltaInfo
+                                {
+                                    BaseSha256 = basisHash,
+                                    BaseLength = basisLength,
+                                    ExpandedLength = expandedLength,
+                                    Blob = deltaBlob
+                                };
+                        }
                     }
                 }
+                entries.Add(new ReleaseFile { Path = relative, Length = length, Sha256 = hash, Full = full, Delta = delta });
             }
-            entries.Add(new ReleaseFile { Path = relative, Length = length, Sha256 = hash, Full = full, Delta = delta });
-        }
-        cancellationToken.ThrowIfCancellationRequested();
-        // Refuse an unstable directory scan.
-        if (!Safety.EnumerateFiles(source)
-                .Select(path => Path.GetRelativePath(source, path).Replace('\\', '/'))
-                .Where(path => !Excluded(path))
-                .Order(StringComparer.Ordinal)
-                .SequenceEqual(entries.Select(file => file.Path)))
-            throw new InvalidDataException("Source inventory changed while publishing.");
-        // A final full hash pass over every source file just before signing.
-        foreach (ReleaseFile file in entries)
-        {
-            if (!Safety.Matches(Safety.Child(source, file.Path), file.Length, file.Sha256, default))
-                throw new InvalidDataException("Source changed before signing.");
-        }
+            cancellationToken.ThrowIfCancellationRequested();
+            // Refuse an unstable directory scan.
+            if (!Safety.EnumerateFiles(source)
+                    .Select(path => Path.GetRelativePath(source, path).Replace('\\', '/'))
+                    .Where(path => !Excluded(path))
+                    .Order(StringComparer.Ordinal)
+                    .SequenceEqual(entries.Select(file => file.Path)))
+                throw new InvalidDataException("Source inventory changed while publishing.");
+            // A final full hash pass over every source file just before signing.
+            foreach (ReleaseFile file in entries)
+            {
+                if (!Safety.Matches(Safety.Child(source, file.Path), file.Length, file.Sha256, default))
+                    throw new InvalidDataException("Source changed before signing.");
+            }
 
-        ReleaseManifest manifest = new()
-        {
-            ReleaseId = request.ReleaseId,
-            Sequence = request.Sequence,
-            Protocol = request.Protocol,
-            Notes = request.Notes,
-            Files = entries
-        };
-        // Sign re-imports the same PEM, and the immediate Verify round-trips the exact bytes that
-        // will be written to disk.
-        byte[] signed = ManifestSecurity.Sign(manifest, request.PrivateKeyPem);
-        ManifestSecurity.Verify(signed, publicKey);
-        // Each sequence gets its own archive folder; an existing folder means that number was
-        // already used, even if the feed's sequence is lower.
-        string historical = Safety.Child(output, "releases/" + request.Sequence);
-        if (Directory.Exists(historical))
-            throw new InvalidDataException("This release sequence has already been published.");
-        Directory.CreateDirectory(historical);
-        // The archive copy is written before the feed is replaced, so a failure here leaves the
-        // previous feed in place.
-        Safety.WriteDurableNew(Safety.Child(historical, "release.json"), signed);
-        Safety.ReplaceAtomically(feedPath, signed);
-        // Work is only scratch space; leave no compressed client blobs in app storage.
-        foreach (string tempFile in Safety.EnumerateFiles(work).ToArray())
-        {
-            Safety.AssertNoLinks(tempFile);
-            File.Delete(tempFile);
+            ReleaseManifest manifest = new()
+            {
+                ReleaseId = request.ReleaseId,
+                Sequence = request.Sequence,
+                Protocol = request.Protocol,
+                Notes = request.Notes,
+                Files = entries
+            };
+            // Sign re-imports the same PEM, and the immediate Verify round-trips the exact bytes that
+            // will be written to disk.
+            byte[] signed = ManifestSecurity.Sign(manifest, request.PrivateKeyPem);
+            ManifestSecurity.Verify(signed, publicKey);
+            // Each sequence gets its own archive folder; an existing folder means that number was
+            // already used, even if the feed's sequence is lower.
+            string historical = Safety.Child(output, "releases/" + request.Sequence);
+            if (Directory.Exists(historical))
+                throw new InvalidDataException("This release sequence has already been published.");
+            Directory.CreateDirectory(historical);
+            // The archive copy is written before the feed is replaced, so a failure here leaves the
+            // previous feed in place.
+            Safety.WriteDurableNew(Safety.Child(historical, "release.json"), signed);
+            Safety.ReplaceAtomically(feedPath, signed);
+            progress?.Report(new PatchProgress("Publication ready", null, files.Count, files.Count, 0, 0));
+            return manifest;
         }
-        Directory.Delete(work, false);
-        progress?.Report(new PatchProgress("Publication ready", null, files.Count, files.Count, 0, 0));
-        return manifest;
+        finally
+        {
+            // Work is only scratch space; leave no compressed client blobs in app storage.
+            foreach (string tempFile in Safety.EnumerateFiles(work).ToArray())
+            {
+                Safety.AssertNoLinks(tempFile);
+                File.Delete(tempFile);
+            }
+            Directory.Delete(work, false);
+        }
     }
 
     /// <summary>

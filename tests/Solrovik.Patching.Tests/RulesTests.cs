@@ -64,6 +64,10 @@ public sealed class RulesTests
 		var client = space.Client("v1", 1);
 		await space.Publish(client, 2);
 		await Assert.ThrowsAsync<InvalidDataException>(() => space.Publish(client, 2));
+		using var cancel = new CancellationTokenSource();
+		var packing = new SyncProgress(p => { if (p.Phase == "Packing complete file") cancel.Cancel(); });
+		await Assert.ThrowsAnyAsync<OperationCanceledException>(() => space.Publish(space.Client("v2", 2), 3, null, packing, cancel.Token));
+		Assert.Empty(Directory.EnumerateFileSystemEntries(space.At("out/.work")));
 		Directory.CreateDirectory(Path.Combine(client, "Saved"));
 		File.WriteAllText(Path.Combine(client, "Saved", "game.sav"), "x");
 		Assert.Contains("private", (await Assert.ThrowsAsync<InvalidDataException>(() => space.Publish(client, 3))).Message);

@@ -68,12 +68,12 @@ public sealed class Workspace : IDisposable
 		return folder;
 	}
 
-	public Task<ReleaseManifest> Publish(string source, long sequence, string? previous = null) =>
+	public Task<ReleaseManifest> Publish(string source, long sequence, string? previous = null, IProgress<PatchProgress>? progress = null, CancellationToken cancellationToken = default) =>
 		ReleasePublisher.PublishAsync(new PublishRequest
 		{
 			SourceDirectory = source, OutputDirectory = At("out"), PrivateKeyPem = PrivateKey,
 			ReleaseId = "opening-2026121" + sequence + "-client-0000000" + sequence, Sequence = sequence, PreviousDirectory = previous
-		});
+		}, progress, cancellationToken);
 
 	public UpdateEngine Engine(string installRoot = "game") => new(new LauncherConfiguration
 	{

@@ -91,7 +91,7 @@ internal static class PreviewRenderer
 					throw new InvalidDataException("Collapsed/undersized preview buttons: " + string.Join(", ", undersized));
 				}
 				rows.Add(new { state, width = Width, height = Height, visibleButtons = visibleButtons.Count,
-					hasClip = true, hasMaxWidth = true, hasMaxHeight = false, buttonSizeOk = false });
+					hasClip = true, hasMaxWidth = true, hasMaxHeight = true, buttonSizeOk = true });
 			}
 		}
 		// Any earlier throw leaves the PNGs written so far but no report.json.

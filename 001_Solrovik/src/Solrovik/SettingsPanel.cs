@@ -39,7 +39,7 @@ namespace Solrovik
         private void SelectTab(int index)
         {
             ReadDraft(); FinishTabTransition(); tab = index;
-            while (content.Controls.Count > 0) content.Controls[0].Dispose();
+            while (content.Controls.Count > 0) using (content.Controls[0].Font) content.Controls[0].Dispose();
             resolution = window = depth = null; sound = music = reduced = null;
             for (int i = 0; i < 4; i++) { tabs[i].Selected = i == tab; tabs[i].Invalidate(); }
             if (draft == null) draft = new GameOptions();
@@ -69,7 +69,7 @@ namespace Solrovik
                 TextLine("Efeitos suspensos quando a janela\nfica inativa ou minimizada.", 67, 42, 8.5f, Art.Muted, 273);
             }
             float scale = content.Width / 287f;
-            if (Math.Abs(scale - 1) > .01f) foreach (Control c in content.Controls) { c.Scale(new SizeF(scale, scale)); c.Font = new Font(c.Font.FontFamily, c.Font.Size * scale, c.Font.Style); IceButton b = c as IceButton; if (b != null) b.UiScale = scale; }
+            if (Math.Abs(scale - 1) > .01f) foreach (Control c in content.Controls) { c.Scale(new SizeF(scale, scale)); using (c.Font) c.Font = new Font(c.Font.FontFamily, c.Font.Size * scale, c.Font.Style); IceButton b = c as IceButton; if (b != null) b.UiScale = scale; }
             content.Invalidate();
         }
         private void Save()

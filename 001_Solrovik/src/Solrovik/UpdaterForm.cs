@@ -839,6 +839,7 @@ namespace Solrovik
             if (WindowState == FormWindowState.Minimized || !active)
             {
                 if (!fixedPhase) bar.SetExact();
+                if (Opacity < 1) Opacity = 1;
                 return;
             }
             bool reduced = preferences.ReducedMotion;
