@@ -154,17 +154,17 @@ public sealed class LauncherViewModel : INotifyPropertyChanged, IDisposable {
     /// constructor failure leaves the previous engine in place.
     /// </summary>
     private void ConfigureEngine(string path) {
-        if (this.configuration is null) throw new InvalidOperationException("The launcher configuration is not available.");
+        if (configuration is null) throw new InvalidOperationException("The launcher configuration is not available.");
         // The path is first checked by the engine's own destination rule, relative to the parent
         // of the game's user directory.
         path = UpdateEngine.ValidateInstallDestination(path, Path.GetDirectoryName(GameRuntime.UserDirectory));
         // Also rejects percent signs, quotes, control characters and paths starting with two
         // backslashes.
         if (path.Contains('%') || path.Contains('"') || path.Any(char.IsControl) || path.StartsWith(@"\\")) throw new InvalidDataException("Choose a local game folder without percent signs or control characters.");
-        var configuration = new LauncherConfiguration { FeedUri = new Uri(this.configuration.FeedUrl), PublicKeyPem = this.configuration.PublicKeyPem, InstallRoot = path };
+        var engineConfiguration = new LauncherConfiguration { FeedUri = new Uri(configuration.FeedUrl), PublicKeyPem = configuration.PublicKeyPem, InstallRoot = path };
         // The cached check and installed release describe the previous folder, so they are cleared
         // and must be fetched again.
-        var newEngine = new UpdateEngine(configuration); engine?.Dispose(); engine = newEngine; InstallPath = path; check = null; installed = null;
+        var newEngine = new UpdateEngine(engineConfiguration); engine?.Dispose(); engine = newEngine; InstallPath = path; check = null; installed = null;
     }
 
     private async Task PrimaryAsync() {
