@@ -32,8 +32,8 @@ namespace Solrovik
         private Label detail;
         private Label percent;
         private Label folder;
-        private Label newsTitle;
-        private Label newsText;
+        private FadeLabel newsTitle;
+        private FadeLabel newsText;
         private Label newsFooter;
         private Label transfer;
         private Label speedText;
@@ -849,8 +849,8 @@ namespace Solrovik
             if (newsFade < 1)
             {
                 newsFade = reduced ? 1 : Math.Min(1, newsFade + delta / .24f);
-                ((FadeLabel)newsTitle).Alpha = newsFade;
-                ((FadeLabel)newsText).Alpha = newsFade;
+                newsTitle.Alpha = newsFade;
+                newsText.Alpha = newsFade;
             }
             if (modalSnapshot != null)
             {
@@ -922,8 +922,8 @@ namespace Solrovik
             bar.Phase = value;
             bar.SetExact();
             newsFade = 1;
-            ((FadeLabel)newsTitle).Alpha = 1;
-            ((FadeLabel)newsText).Alpha = 1;
+            newsTitle.Alpha = 1;
+            newsText.Alpha = 1;
             Opacity = 1;
             ComposeSceneFrame();
             RepaintScene(ClientRectangle);
@@ -974,8 +974,8 @@ namespace Solrovik
         private void FadeNews()
         {
             newsFade = 0;
-            ((FadeLabel)newsTitle).Alpha = 0;
-            ((FadeLabel)newsText).Alpha = 0;
+            newsTitle.Alpha = 0;
+            newsText.Alpha = 0;
         }
 
         private void ShowFeature(int index)
