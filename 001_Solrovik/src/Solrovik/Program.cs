@@ -48,8 +48,7 @@ namespace Solrovik {
  static bool Unchanged(IndexEntry known,System.IO.FileInfo info,Entry e) {
   if(known==null||known.Size!=info.Length||known.Sha256!=e.Sha256)return false;
   if(!known.Receipt)return known.Ticks==info.LastWriteTimeUtc.Ticks;
-  var modified=info.LastWriteTimeUtc;
-  return modified.Ticks<=known.Ticks && info.CreationTimeUtc.Ticks<=known.Ticks;
+  return info.LastWriteTimeUtc.Ticks<=known.Ticks && info.CreationTimeUtc.Ticks<=known.Ticks;
  }
  public static List<Entry> FindChanges(string root,List<Entry> files,Dictionary<string,IndexEntry> index,bool full,System.Threading.CancellationToken token,Action<int,int> progress,CheckStats stats) {
   var snapshot=new Dictionary<string,System.IO.FileInfo>(StringComparer.OrdinalIgnoreCase);

@@ -815,10 +815,9 @@ namespace Solrovik
                     float raw = Math.Min(1, (float)elapsed / duration);
                     float ease = 1 - (1 - raw) * (1 - raw) * (1 - raw);
                     float alpha = openingModal ? ease : 1 - ease;
-                    ColorMatrix fade = new ColorMatrix { Matrix33 = alpha };
                     using (ImageAttributes attributes = new ImageAttributes())
                     {
-                        attributes.SetColorMatrix(fade);
+                        attributes.SetColorMatrix(new ColorMatrix { Matrix33 = alpha });
                         Rectangle destination = settingsBounds;
                         destination.Y += (int)((1 - alpha) * 9 * scale);
                         graphics.DrawImage(modalSnapshot, destination, 0, 0, modalSnapshot.Width, modalSnapshot.Height,
@@ -832,8 +831,7 @@ namespace Solrovik
         private void TickVisuals()
         {
             FlushReport();
-            TimeSpan current = animationClock.Elapsed;
-            double now = current.TotalSeconds;
+            double now = animationClock.Elapsed.TotalSeconds;
             float delta = (float)Math.Min(.08, Math.Max(.001, now - lastTick));
             lastTick = now;
             if (WindowState == FormWindowState.Minimized || !active)
