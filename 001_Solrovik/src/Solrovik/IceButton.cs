@@ -52,8 +52,8 @@ namespace Solrovik {
                         g.FillPath(b, p);
             if (Selected) using (Pen p = new Pen(Art.Cyan, 2)) g.DrawLine(p, 9, Height - 3, Width - 9, Height - 3);
             Color c = Enabled ? (Selected ? Color.FromArgb(150, 230, 255) : ForeColor) : Color.FromArgb(104, 131, 156);
-            int icon = (int)((Primary ? 28 : 12) * UiScale), iconSize = (int)((Primary ? 30 : 19) * UiScale);
-            if (Glyph != null) Art.Icon(g, Glyph, Card ? new RectangleF(Width / 2F - 19 * UiScale, 12F * Height / 91, 38 * UiScale, 34 * UiScale) : new RectangleF(icon, (Height - iconSize) / 2, iconSize, iconSize), Card ? ForeColor : Selected ? Art.Cyan : c);
+            int iconLeft = (int)((Primary ? 28 : 12) * UiScale), iconSize = (int)((Primary ? 30 : 19) * UiScale);
+            if (Glyph != null) Art.Icon(g, Glyph, Card ? new RectangleF(Width / 2F - 19 * UiScale, 12F * Height / 91, 38 * UiScale, 34 * UiScale) : new RectangleF(iconLeft, (Height - iconSize) / 2, iconSize, iconSize), Card ? ForeColor : Selected ? Art.Cyan : c);
             Rectangle textRect = Card ? new Rectangle((int)(8 * UiScale), Height * 50 / 91, Width - (int)(16 * UiScale), Height * 34 / 91)
                 : new Rectangle((int)((Glyph == null ? 4 : Primary ? 64 : 36) * UiScale), down ? 2 : 0,
                     Width - (int)((Glyph == null ? 8 : Primary ? 82 : 42) * UiScale), Height);

@@ -686,9 +686,9 @@ namespace Solrovik
                         GraphicsState state = cg.Save();
                         cg.SetClip(mediaShape);
                         cg.DrawImage(art, new Rectangle(522, 111, 590, 393));
-                        using (LinearGradientBrush speedLines = new LinearGradientBrush(media,
+                        using (LinearGradientBrush shade = new LinearGradientBrush(media,
                             Color.FromArgb(215, 1, 9, 23), Color.FromArgb(0, 1, 9, 23), 0f))
-                            cg.FillRectangle(speedLines, media);
+                            cg.FillRectangle(shade, media);
                         cg.Restore(state);
                     }
                     Art.Frame(cg, media, false, true);
