@@ -9,7 +9,7 @@ using System.Diagnostics;
 
 namespace Solrovik.Patching;
 
-public static partial class GameRuntime
+public static class GameRuntime
 {
 	public static readonly string[] ProcessNames = ["SolrovikACFBaseline"];
 	private static readonly object Gate = new();
