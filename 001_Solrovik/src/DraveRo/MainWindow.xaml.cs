@@ -25,7 +25,7 @@ public partial class MainWindow : Window
 
 	private void OnClosing(object? sender, CancelEventArgs e)
 	{
-		if (DataContext is LauncherViewModel { IsBusy: not false } viewModel)
+		if (DataContext is LauncherViewModel { IsBusy: true } viewModel)
 		{
 			viewModel.Cancel();
 			// Stops this close and hands Close to the view model as CloseWhenIdle, so it can
